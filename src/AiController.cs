@@ -467,7 +467,7 @@ public sealed class AiController
         if (session == null) return null;
         try
         {
-            var stop = session.StopAsync("closing", salvage: true);
+            var stop = session.StopAsync("closing", closing: true);
             // When the limit elapses first, null is returned and the stop keeps running
             // unobserved; Session is cleared either way.
             return await Task.WhenAny(stop, Task.Delay(ShutdownLimit)) == stop ? await stop : null;
