@@ -12,6 +12,8 @@ namespace TelreRen;
 public sealed class LicenseSession
 {
     private static readonly HttpClient Client = CreateClient();
+    // TELREREN_LICENSE_BASE points at a stand-in server; only a loopback http(s) address is taken, as in AiCatalog.BaseUrl.
+    private static readonly string Base = Environment.GetEnvironmentVariable("TELREREN_LICENSE_BASE") is { } test && !string.IsNullOrWhiteSpace(test) && Uri.TryCreate(test.TrimEnd('/'), UriKind.Absolute, out var uri) && uri.IsLoopback && uri.Scheme is "http" or "https" ? uri.ToString().TrimEnd('/') : "https://api.telreren.example/v1";
     private readonly string path;
     private readonly string publicKey;
     private readonly string device;
@@ -143,7 +145,7 @@ public sealed class LicenseSession
 
     private async Task Request(string action, object body, bool activation)
     {
-        using HttpRequestMessage request = new(HttpMethod.Post, "https://api.telreren.example/v1/" + action) { Content = JsonContent.Create(body) };
+        using HttpRequestMessage request = new(HttpMethod.Post, Base + "/" + action) { Content = JsonContent.Create(body) };
         using HttpResponseMessage response = await Client.SendAsync(request);
         (string? message, string? code) = await ServerMessage(response);
         // Timeouts, rate limits and server errors become HttpRequestException so that Refresh
@@ -174,7 +176,7 @@ public sealed class LicenseSession
         catch { return (null, null); }
     }
     private sealed record Cache(string Token, string Payload, string Signature, long Seen);
-    private sealed class LicenseRejectedException(string es, string en) : Exception { public string Es { get; } = es; public string En { get; } = en; }
+    private sealed class LicenseRejectedException(string es, string en) : Exception(L.T(es, en)) { public string Es { get; } = es; public string En { get; } = en; }
     private static HttpClient CreateClient()
     {
         // Redirects are not followed, so the request body never goes to another origin.
