@@ -13,6 +13,7 @@ public static class StubHost
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
         UpdateStub.Map(app, updateFolder);
+        LicenseStub.Map(app);
         return app;
     }
 }
