@@ -276,15 +276,7 @@ public static class AiCatalog
     {
         // The variable name is the prefix plus the upper-cased provider id, for example
         // TELREREN_AI_TEST_BASE_GROQ.
-        var test = Environment.GetEnvironmentVariable("TELREREN_AI_TEST_BASE_" + provider.ToUpperInvariant());
-        // The trailing slash is trimmed before and after parsing, so callers can append paths that
-        // start with "/" without producing a double slash. A value that is blank, relative, not
-        // loopback or not http(s) is ignored, and the public address is used.
-        if (!string.IsNullOrWhiteSpace(test)
-            && Uri.TryCreate(test.TrimEnd('/'), UriKind.Absolute, out var uri)
-            && uri.IsLoopback
-            && uri.Scheme is "http" or "https")
-            return uri.ToString().TrimEnd('/');
+        if (TestBase("TELREREN_AI_TEST_BASE_" + provider.ToUpperInvariant()) is { } test) return test;
 
         // Ids outside this switch throw, so every id in Providers needs a case here.
         return provider switch {
@@ -294,6 +286,21 @@ public static class AiCatalog
             "groq" => "https://api.groq.com/openai/v1",
             _ => throw new ArgumentException("Unknown provider", nameof(provider))
         };
+    }
+
+    /// <summary>The stand-in address a setting names, or null: LicenseSession and UpdateService take theirs the same way.</summary>
+    internal static string? TestBase(string variable)
+    {
+        var test = Environment.GetEnvironmentVariable(variable);
+        // The trailing slash is trimmed before and after parsing, so callers can append paths that
+        // start with "/" without producing a double slash. A value that is blank, relative, not
+        // loopback or not http(s) is ignored, and the public address is used.
+        if (!string.IsNullOrWhiteSpace(test)
+            && Uri.TryCreate(test.TrimEnd('/'), UriKind.Absolute, out var uri)
+            && uri.IsLoopback
+            && uri.Scheme is "http" or "https")
+            return uri.ToString().TrimEnd('/');
+        return null;
     }
 
     /// <summary>

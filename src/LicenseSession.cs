@@ -12,8 +12,8 @@ namespace TelreRen;
 public sealed class LicenseSession
 {
     private static readonly HttpClient Client = CreateClient();
-    // TELREREN_LICENSE_BASE points at a stand-in server; only a loopback http(s) address is taken, as in AiCatalog.BaseUrl.
-    private static readonly string Base = Environment.GetEnvironmentVariable("TELREREN_LICENSE_BASE") is { } test && !string.IsNullOrWhiteSpace(test) && Uri.TryCreate(test.TrimEnd('/'), UriKind.Absolute, out var uri) && uri.IsLoopback && uri.Scheme is "http" or "https" ? uri.ToString().TrimEnd('/') : "https://api.telreren.example/v1";
+    // TELREREN_LICENSE_BASE points at a stand-in server; only a loopback http(s) address is taken.
+    private static readonly string Base = AiCatalog.TestBase("TELREREN_LICENSE_BASE") ?? "https://api.telreren.example/v1";
     private readonly string path;
     private readonly string publicKey;
     private readonly string device;

@@ -19,20 +19,8 @@ public sealed class UpdateService
     /// <summary>This build's version.</summary>
     public static Version Current { get; } = typeof(UpdateService).Assembly.GetName().Version ?? new(0, 0, 0, 0);
 
-    public static string BaseUrl
-    {
-        get
-        {
-            // Same rule as AiCatalog.BaseUrl: only a loopback http(s) address replaces the real server.
-            var test = Environment.GetEnvironmentVariable("TELREREN_UPDATE_BASE");
-            if (!string.IsNullOrWhiteSpace(test)
-                && Uri.TryCreate(test.TrimEnd('/'), UriKind.Absolute, out var uri)
-                && uri.IsLoopback
-                && uri.Scheme is "http" or "https")
-                return uri.ToString().TrimEnd('/');
-            return "https://updates.telreren.example/v1";
-        }
-    }
+    // TELREREN_UPDATE_BASE points at a stand-in server; only a loopback http(s) address is taken.
+    public static string BaseUrl => AiCatalog.TestBase("TELREREN_UPDATE_BASE") ?? "https://updates.telreren.example/v1";
 
     /// <summary>The manifest's release when it is newer than this build, else null.</summary>
     public async Task<UpdateInfo?> CheckAsync(CancellationToken token)
