@@ -80,6 +80,8 @@ public sealed class PresentationWindow : Window
         // height changes.
         if (rawImage is null || rawImage.PixelWidth != width || rawImage.PixelHeight != height)
             rawImage = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgra32, null);
+        // This runs on the UI thread, so a mark not yet drawn for this size is drawn here first.
+        if (watermark && !BrandWatermark.Ready(width, height)) BrandWatermark.Prepare(width, height);
         // The watermark is blended into the caller's array in place, so the caller's pixels
         // change.
         if (watermark) BrandWatermark.BlendRaw(pixels, width, height);
