@@ -12,6 +12,7 @@ public static class StubHost
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
+        AiProvidersStub.Map(app);
         return app;
     }
 }
