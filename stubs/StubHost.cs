@@ -14,6 +14,7 @@ public static class StubHost
         var app = builder.Build();
         UpdateStub.Map(app, updateFolder);
         LicenseStub.Map(app);
+        AiProvidersStub.Map(app);
         return app;
     }
 }
