@@ -413,7 +413,9 @@ public sealed partial class StudioWindow : Window
         // From here on, saves on close go to the newly opened project's store.
         store = opening;
         (string?, string?, bool) loaded = verify ? (null, null, false) : await opening.Load();
-        Send(new { type = "project-opened", id = opened, project = loaded.Item1, notice = loaded.Item2, recovered = loaded.Item3, list = ProjectList() });
+        // Item2 is the backup's JSON, not a message: the notice only says that the backup was used.
+        var notice = loaded.Item3 ? L.T("Tu proyecto estaba dañado y lo recuperamos de la copia de seguridad.", "Your project was damaged and we recovered it from the backup copy.") : null;
+        Send(new { type = "project-opened", id = opened, project = loaded.Item1, notice, recovered = loaded.Item3, list = ProjectList() });
     }
     void SendRemoteInfo()
     {
@@ -804,7 +806,7 @@ public sealed partial class StudioWindow : Window
     object ScreenState()
     {
         Rect? layer = annotations is { IsVisible: true } shown ? new Rect(shown.Left, shown.Top, shown.Width, shown.Height) : null;
-        var monitor = CameraBubbleWindow.MonitorRects((Window?)dial ?? bubble ?? this);
+        var monitor = CameraBubbleWindow.MonitorRects((Window?)dial ?? bubble ?? (Window)this);
         object? report = bubble?.Report();
         var frame = bubble?.FrameRect;
         return new
