@@ -12,7 +12,7 @@ namespace TelreRen;
 public sealed partial class StudioWindow
 {
     // The largest frames the page writes into each shared buffer: the output and the camera bubble.
-    const int FrameBufferBytes = 1920 * 1080 * 4, BubbleBufferBytes = 1280 * 720 * 4;
+    const int FrameBufferBytes = 1920 * 1080 * 4, BubbleBufferBytes = 720 * 720 * 4;
 
     async void Receive(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
@@ -132,7 +132,7 @@ public sealed partial class StudioWindow
                 presentationActive = true;
                 // The page writes raw BGRA frames for the presentation window into this buffer.
                 sharedFrames ??= browser.CoreWebView2.Environment.CreateSharedBuffer(FrameBufferBytes);
-                browser.CoreWebView2.PostSharedBufferToScript(sharedFrames, CoreWebView2SharedBufferAccess.ReadWrite, "{\"type\":\"frames\"}");
+                browser.CoreWebView2.PostSharedBufferToScript(sharedFrames, CoreWebView2SharedBufferAccess.ReadWrite, "{\"target\":\"window\"}");
             }
             else if (!on) { presentation?.Close(); return; } // OnPresentationClosed answers
             Send(new { type = "output", running = true, target = "window" });
@@ -186,9 +186,9 @@ public sealed partial class StudioWindow
             };
             bubble = opened;
             opened.Show();
-            // The page writes the presenter's camera as BGRA into this buffer for the bubble.
+            // The page writes the presenter's camera as square BGRA frames into this buffer for the round bubble.
             bubbleFrames = browser.CoreWebView2.Environment.CreateSharedBuffer(BubbleBufferBytes);
-            browser.CoreWebView2.PostSharedBufferToScript(bubbleFrames, CoreWebView2SharedBufferAccess.ReadWrite, "{\"type\":\"bubble\"}");
+            browser.CoreWebView2.PostSharedBufferToScript(bubbleFrames, CoreWebView2SharedBufferAccess.ReadWrite, "{\"target\":\"bubble\",\"width\":720,\"height\":720}");
             RefreshDial();
         }
         Send(new { type = "bubble", open = true });

@@ -76,7 +76,7 @@ export function blankScene(name) {
 export function blankProject(name) {
   return {
     schemaVersion: 1, name, scenes: [blankScene(t('Escena 1', 'Scene 1'))], selectedScene: null,
-    settings: { resolution: 1080, colors: {}, dial: { transparency: 0, scale: 1, x: null, y: null }, bubble: { corner: 'br', size: 240, mirror: true, ring: '#ffffff' } },
+    settings: { resolution: 1080, colors: {}, dial: { transparency: 0, scale: 1, x: null, y: null }, bubble: { corner: 'bottom-right', size: 240, mirror: true, ring: '#ffffff' } },
     mappings: {},
   };
 }

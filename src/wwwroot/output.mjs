@@ -126,11 +126,11 @@ export function setBubble(value) {
   state.bubble = value;
   // The bubble shows the presenter's camera, so turning it on from the page also opens the camera.
   if (value && !stream) startCamera($('#cam-device').value);
-  post({ type: 'bubble', on: value });
+  post({ type: 'bubble', on: value, corner: state.project.settings.bubble.corner, size: state.project.settings.bubble.size });
   if (value) sendExtras();
   render();
 }
-const sendExtras = () => { const b = state.project.settings.bubble; post({ type: 'bubble-extras', mirror: !!b.mirror, ring: b.ring, label: b.label ?? '' }); };
+const sendExtras = () => { const b = state.project.settings.bubble; post({ type: 'bubble-extras', mirror: !!b.mirror, border: b.ring, label: b.label ?? '' }); };
 
 export async function startCamera(deviceId) {
   try {
