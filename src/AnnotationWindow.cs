@@ -27,13 +27,7 @@ public sealed class AnnotationWindow : Window
     public AnnotationWindow()
     {
         Title = L.T("TelreRen · Dibujo", "TelreRen · Drawing");
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
+        ScreenWindows.Float(this);
         Content = canvas;
         // No-activate keeps the presented app focused while drawing over it; the layer starts
         // click-through because no tool is on yet.

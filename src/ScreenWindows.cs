@@ -60,6 +60,13 @@ public static class ScreenWindows
         SetWindowLong(h, GWL_EXSTYLE, GetWindowLong(h, GWL_EXSTYLE) & ~style);
     }
 
+    /// <summary>Borderless, transparent and always on top, floating over the presented app without taking focus.</summary>
+    public static void Float(Window w)
+    {
+        w.WindowStyle = WindowStyle.None; w.AllowsTransparency = true; w.Background = System.Windows.Media.Brushes.Transparent;
+        w.ResizeMode = ResizeMode.NoResize; w.Topmost = true; w.ShowInTaskbar = false; w.ShowActivated = false;
+    }
+
     public static void KeepOnTop(Window w)
     {
         var h = Handle(w);
