@@ -64,12 +64,16 @@ public class RemoteControlTests
         await using var _ = server;
         using var __ = client;
         var wrong = server.Session.Code == "000000" ? "000001" : "000000";
+        using var paired = JsonDocument.Parse(await (await Pair(client, server.Session.Invite, server.Session.Code)).Content.ReadAsStringAsync());
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", paired.RootElement.GetProperty("token").GetString());
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await Pair(client, "not-the-invite", server.Session.Code)).StatusCode);
         for (var i = 0; i < 5; i++)
             Assert.Equal(HttpStatusCode.Unauthorized, (await Pair(client, server.Session.Invite, wrong)).StatusCode);
         // Locked for 30 seconds, even with the right code.
         Assert.Equal(HttpStatusCode.TooManyRequests, (await Pair(client, server.Session.Invite, server.Session.Code)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/state")).StatusCode);
+        // A phone already paired still reaches the studio, which here refuses: the session lives on.
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await Command(client, "stop", 1)).StatusCode);
+        Assert.True(server.Session.Active);
     }
 }
