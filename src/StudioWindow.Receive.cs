@@ -112,6 +112,7 @@ public sealed partial class StudioWindow
         Send(new { type = "plan", plan = license?.Plan, watermark = !verify && license?.Watermark != false });
         Send(new { type = "camera", state = MfCameraState() });
         SendRemoteInfo();
+        if (gestureLab) Send(new { type = "gesture-lab" });
         var missing = hotkey ? toolHotkeysMissing : ["Ctrl+Shift+H", .. toolHotkeysMissing];
         if (missing.Count > 0)
             Send(new { type = "notice", text = L.T("Otro programa ya usa estos atajos: ", "Another program already uses these shortcuts: ") + string.Join(", ", missing) });

@@ -12,6 +12,12 @@ let encoding = false;
 let cameraState = null;
 let pendingOutput = null;
 const raw = { window: null, bubble: null };
+let cameraLayer = null;
+
+// The presenter's camera while it plays; gestures.mjs reads it and may hand back a layer with the
+// background removed or blurred.
+export const camera = () => (stream && cam.readyState >= 2 ? cam : null);
+export function setCameraLayer(fn) { cameraLayer = fn; }
 
 export const size = () => (Number(state.project.settings.resolution) === 720 ? [1280, 720] : [1920, 1080]);
 
@@ -50,7 +56,8 @@ export function draw() {
     const w = full ? W : W * s.camera.size / 100, h = full ? H : w * 9 / 16, m = full ? 0 : W * 0.02;
     const x = s.camera.position.endsWith('l') || full ? m : W - w - m;
     const y = s.camera.position.startsWith('t') || full ? m : H - h - m;
-    fit(cam, cam.videoWidth, cam.videoHeight, x, y, w, h, true);
+    const src = cameraLayer?.(s.camera) ?? cam;
+    fit(src, src.videoWidth ?? src.width, src.videoHeight ?? src.height, x, y, w, h, true);
   }
 }
 

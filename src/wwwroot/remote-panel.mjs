@@ -61,11 +61,17 @@ function run(action, sceneId) {
   }
 }
 
-on('remote-command', (m) => {
+// Carries out one of the remote's actions, for the phone and for hand gestures alike.
+export function perform(action, sceneId) {
   let ok = false;
-  if (!m.deadline || Date.now() < m.deadline) { try { ok = run(m.action, m.sceneId) !== false; } catch { ok = false; } }
-  post({ type: 'remote-result', id: m.id, ok });
+  try { ok = run(action, sceneId) !== false; } catch { ok = false; }
   pushState();
+  return ok;
+}
+
+on('remote-command', (m) => {
+  const ok = (!m.deadline || Date.now() < m.deadline) && perform(m.action, m.sceneId);
+  post({ type: 'remote-result', id: m.id, ok });
 });
 
 $('#remote-start').onclick = () => {

@@ -58,6 +58,7 @@ function renderEditor() {
   $('#cam-on').checked = !!s.camera.on;
   $('#cam-pos').value = s.camera.position;
   $('#cam-size').value = s.camera.size;
+  $('#cam-bg').value = s.camera.background ?? 'keep';
   const box = $('#media-list');
   box.replaceChildren();
   if (!s.media.length) box.append(el('li', { className: 'muted' }, t('Sin medios: agrega imágenes o videos.', 'No media: add images or videos.')));
@@ -115,6 +116,7 @@ $('#scene-bg').oninput = (e) => { scene().background = e.target.value; changed()
 $('#cam-on').onchange = (e) => { scene().camera.on = e.target.checked; changed(); };
 $('#cam-pos').onchange = (e) => { scene().camera.position = e.target.value; changed(); };
 $('#cam-size').oninput = (e) => { scene().camera.size = Number(e.target.value); changed(); };
+$('#cam-bg').onchange = (e) => { scene().camera.background = e.target.value; changed(); };
 
 onChange(render);
 onLang(render);

@@ -7,6 +7,7 @@ import { draw, size, setHidden } from './output.mjs';
 import { showDial } from './tools.mjs';
 import { snapshot } from './remote-panel.mjs';
 import './ai.mjs';
+import './gestures.mjs';
 
 let plan = null;
 let update = null;
