@@ -146,7 +146,7 @@ public sealed partial class StudioWindow
             var registered = VirtualCameraRegistration.Ensure();
             if (!MediaFoundationCamera.Start() && !registered)
             {
-                Send(new { type = "output", running = presentationActive, target = "camera", message = L.T("No encontramos la cámara virtual. Instálala desde Salida.", "We couldn't find the virtual camera. Install it from Output.") });
+                Send(new { type = "output", running = false, target = "camera", message = L.T("No encontramos la cámara virtual. Instálala desde Salida.", "We couldn't find the virtual camera. Install it from Output.") });
                 return;
             }
             output = new VirtualCamera();
@@ -158,7 +158,7 @@ public sealed partial class StudioWindow
             output?.Dispose(); output = null; virtualCamera = false;
             Task.Run(MediaFoundationCamera.Stop);
         }
-        Send(new { type = "output", running = virtualCamera || presentationActive, target = "camera", camera = virtualCamera, frames = Interlocked.Read(ref cameraFrames) });
+        Send(new { type = "output", running = virtualCamera, target = "camera", camera = virtualCamera, frames = Interlocked.Read(ref cameraFrames) });
     }
 
     void PresentRawFrame(int width, int height)

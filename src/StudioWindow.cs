@@ -132,7 +132,7 @@ public sealed partial class StudioWindow : Window
             // The browser profile may be locked, so it is renamed out of the way now and deleted
             // in the background below.
             if (Directory.Exists(stalePages)) Directory.Move(stalePages, Path.Combine(data, "Browser.deleted-" + Guid.NewGuid().ToString("N")));
-            foreach (var dir in new[] { "projects", "ai", "notes" })
+            foreach (var dir in new[] { "projects", "ai", "notes", "gesture-lab", "updates" })
             {
                 var d = Path.Combine(data, dir);
                 if (!Directory.Exists(d)) continue;

@@ -119,7 +119,8 @@ on('output', (m) => {
   render();
 });
 for (const type of ['camera-state', 'camera']) on(type, (m) => { cameraState = m.state ?? cameraState; render(); });
-on('bubble-toggle', () => setBubble(!state.bubble));
+// The dial's button is no click in the page, so the camera can't be opened from it.
+on('bubble-toggle', () => (state.bubble || stream ? setBubble(!state.bubble) : notice(t('Primero enciende tu cámara en Salida.', 'Turn on your camera first under Output.'))));
 on('bubble', (m) => { if ('open' in m) { state.bubble = !!m.open; render(); } });
 on('bubble-moved', (m) => { state.project.settings.bubble.corner = m.corner; changed(); });
 on('bubble-resized', (m) => { state.project.settings.bubble.size = m.size; changed(); });
@@ -156,7 +157,6 @@ function render() {
   const o = state.outputs;
   $('#out-camera').textContent = o.camera ? t('Apagar cámara virtual', 'Turn off virtual camera') : t('Encender cámara virtual', 'Turn on virtual camera');
   $('#out-window').textContent = o.window ? t('Cerrar ventana de presentación', 'Close presentation window') : t('Abrir ventana de presentación', 'Open presentation window');
-  $('#out-camera').disabled = ['install', 'unsupported'].includes(cameraState) && !o.camera;
   $('#cam-state').textContent = { install: t('La cámara virtual no está instalada.', 'The virtual camera is not installed.'), outdated: t('La cámara virtual está desactualizada: reinstálala.', 'The virtual camera is outdated: reinstall it.'), ready: t('Cámara virtual lista.', 'Virtual camera ready.'), unsupported: t('Este Windows no admite la cámara virtual.', "This Windows doesn't support the virtual camera.") }[cameraState] ?? '';
   $('#cam-install').hidden = !['install', 'outdated'].includes(cameraState);
   $('#cam-uninstall').hidden = !['ready', 'outdated'].includes(cameraState);

@@ -2,11 +2,12 @@
 // geometry and transparency (kept in the project's settings).
 import { $, el, on, post, t, onLang, onChange, state, changed } from './core.mjs';
 
-// The window's AnnotationTools.All; replaced by the keys of the colours the window reports.
-let tools = ['pen', 'highlighter', 'arrow', 'line', 'rectangle', 'ellipse'];
+// The window's AnnotationTools.All with its DefaultColor; replaced by the keys of the colours the window reports.
+const defaults = { arrow: '#e53935', pen: '#1e88e5', highlighter: '#ffd600', line: '#43a047', rectangle: '#f2560a', ellipse: '#8e24aa' };
+let tools = Object.keys(defaults);
 const names = {
-  pen: ['Lápiz', 'Pen'], highlighter: ['Resaltador', 'Highlighter'], marker: ['Marcador', 'Marker'], arrow: ['Flecha', 'Arrow'], line: ['Línea', 'Line'],
-  rectangle: ['Rectángulo', 'Rectangle'], rect: ['Rectángulo', 'Rectangle'], ellipse: ['Elipse', 'Ellipse'], circle: ['Círculo', 'Circle'], text: ['Texto', 'Text'], laser: ['Láser', 'Laser'],
+  arrow: ['Flecha', 'Arrow'], pen: ['Lápiz', 'Pen'], highlighter: ['Resaltador', 'Highlighter'], line: ['Línea', 'Line'],
+  rectangle: ['Rectángulo', 'Rectangle'], ellipse: ['Elipse', 'Ellipse'],
 };
 let active = null;
 let dialOpen = false;
@@ -22,7 +23,7 @@ function render() {
     const [es, en] = names[tool] ?? [tool, tool];
     box.append(el('span', { className: 'tool' },
       el('button', { className: tool === active ? 'on' : '', onclick: () => setTool(tool === active ? null : tool) }, t(es, en)),
-      el('input', { type: 'color', value: settings().colors[tool] ?? '#ff3b30', title: t('Color', 'Colour'),
+      el('input', { type: 'color', value: settings().colors[tool] ?? defaults[tool], title: t('Color', 'Colour'),
         onchange: (e) => { settings().colors[tool] = e.target.value; changed(); post({ type: 'annotate-colors', colors: settings().colors }); } })));
   }
   const d = settings().dial;
