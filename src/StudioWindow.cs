@@ -16,6 +16,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
+using QRCoder;
 using Wpf = Microsoft.Web.WebView2.Wpf;
 namespace TelreRen;
 public sealed partial class StudioWindow : Window
@@ -420,10 +421,13 @@ public sealed partial class StudioWindow : Window
     void SendRemoteInfo()
     {
         var active = (remote?.Session.Active ?? false) && !remoteStarting;
+        var url = active ? remoteUrl + "/#" + remote!.Session.Invite : null;
         Send(new
         {
             type = "remote-info", active, starting = remoteStarting, addresses = RemoteControlServer.Addresses(),
-            url = active ? remoteUrl + "/#" + remote!.Session.Invite : null,
+            url,
+            // The invite as a QR code, so a phone can open it with its camera.
+            qr = url is null ? null : "data:image/png;base64," + Convert.ToBase64String(PngByteQRCodeHelper.GetQRCode(url, QRCodeGenerator.ECCLevel.M, 6)),
             code = active ? remote!.Session.Code : null,
             expiresAt = remote?.Session.ExpiresAt,
             clients = remote?.Session.Clients ?? 0

@@ -9,7 +9,7 @@ let lastSnapshot = '';
 
 export function snapshot() {
   const s = scene();
-  return { scenes: state.project.scenes.map((x) => ({ id: x.id, name: x.name })), selectedScene: s.id, playlistCount: s.media.length, hidden: state.hidden };
+  return { scenes: state.project.scenes.map((x) => ({ id: x.id, name: x.name })), selectedScene: s.id, playlistCount: s.media.length };
 }
 
 function pushState() {
@@ -32,6 +32,7 @@ function render() {
   const link = $('#remote-url');
   link.textContent = info.url ?? '';
   link.href = info.url ?? '#';
+  $('#remote-qr').src = info.qr ?? '';
   $('#remote-code').textContent = info.code ?? '';
   $('#remote-clients').textContent = t(`Teléfonos conectados: ${info.clients ?? 0}`, `Phones connected: ${info.clients ?? 0}`);
   $('#remote-expiry').textContent = info.expiresAt ? t('Caduca: ', 'Expires: ') + new Date(info.expiresAt).toLocaleString(t('es-CL', 'en-US')) : '';
