@@ -132,7 +132,8 @@ on('ai-notes', (m) => {
 on('ai-note', (m) => { note = m.note; renderNotes(); });
 on('ai-note-exported', (m) => notice(m.message));
 
-document.addEventListener('project-opened', () => { notes = []; note = null; post({ type: 'ai-config-get' }); post({ type: 'ai-notes-list', projectId: state.projectId ?? '' }); });
+// The ai-notes answer asks for the config too.
+document.addEventListener('project-opened', () => { notes = []; note = null; post({ type: 'ai-notes-list', projectId: state.projectId ?? '' }); });
 
 for (const role of ['transcribe', 'summary']) {
   $(`#ai-${role}-provider`).onchange = () => fillModels(role);

@@ -47,13 +47,12 @@ export function el(tag, attrs = {}, ...children) {
   return node;
 }
 
-// Static texts carry data-es / data-en (and data-ph-es / data-ph-en for placeholders).
+// Static texts carry data-es / data-en.
 export function onLang(fn) { langHooks.push(fn); }
 export function setLang(value) {
   lang = value === 'en' ? 'en' : 'es';
   document.documentElement.lang = lang;
   for (const n of document.querySelectorAll('[data-es]')) n.textContent = n.dataset[lang];
-  for (const n of document.querySelectorAll('[data-ph-es]')) n.placeholder = lang === 'en' ? n.dataset.phEn : n.dataset.phEs;
   for (const fn of langHooks) fn();
 }
 on('lang', (m) => setLang(m.lang));
@@ -65,7 +64,7 @@ export function notice(text, bad = false) {
   n.textContent = text; n.className = bad ? 'bad' : ''; n.hidden = false;
   clearTimeout(noticeTimer); noticeTimer = setTimeout(() => (n.hidden = true), 8000);
 }
-on('notice', (m) => notice(m.text ?? m.message));
+on('notice', (m) => notice(m.text));
 
 export const uid = () => Math.random().toString(36).slice(2, 10);
 
@@ -114,4 +113,5 @@ export function saveNow() {
 }
 
 // The closing handler of the window reads these two.
-window.gliver = { getProject: () => state.project, projectId: () => state.projectId };
+// Until a project is opened the page holds only a placeholder, which must not be saved.
+window.gliver = { getProject: () => (state.projectId ? state.project : null), projectId: () => state.projectId };

@@ -95,7 +95,7 @@ on('render-tick', () => {
 window.chrome?.webview?.addEventListener('sharedbufferreceived', (e) => {
   const buffer = e.getBuffer();
   const d = e.additionalData ?? {};
-  const target = d.target === 'bubble' || d.kind === 'bubble' ? 'bubble' : 'window';
+  const target = d.target === 'bubble' ? 'bubble' : 'window';
   const side = Math.floor(Math.sqrt(buffer.byteLength / 4));
   if (raw[target]) window.chrome.webview.releaseBuffer?.(raw[target].buffer);
   raw[target] = { buffer, width: d.width ?? side, height: d.height ?? side };
@@ -118,7 +118,7 @@ on('output', (m) => {
   if (m.message) notice(m.message, !m.running);
   render();
 });
-for (const type of ['camera-state', 'camera']) on(type, (m) => { cameraState = m.state ?? cameraState; render(); });
+on('camera', (m) => { cameraState = m.state ?? cameraState; render(); });
 // The dial's button is no click in the page, so the camera can't be opened from it.
 on('bubble-toggle', () => (state.bubble || stream ? setBubble(!state.bubble) : notice(t('Primero enciende tu cámara en Salida.', 'Turn on your camera first under Output.'))));
 on('bubble', (m) => { if ('open' in m) { state.bubble = !!m.open; render(); } });

@@ -5,7 +5,7 @@ let list = { current: null, limit: 50, projects: [] };
 
 function ask(text, value) {
   const name = prompt(text, value ?? '');
-  return name && name.trim() ? name.trim() : null;
+  return name === null ? null : name.trim();
 }
 
 function render() {
@@ -21,8 +21,8 @@ function render() {
         p.updated ? ' · ' + new Date(p.updated).toLocaleString(t('es-CL', 'en-US')) : ''),
       el('span', { className: 'row' },
         !current && p.active && el('button', { onclick: () => open(p.id) }, t('Abrir', 'Open')),
-        el('button', { onclick: () => { const n = ask(t('Nuevo nombre', 'New name'), p.name); if (n) post({ type: 'project-rename', id: p.id, name: n }); } }, t('Renombrar', 'Rename')),
-        el('button', { onclick: () => { const n = ask(t('Nombre de la copia', 'Name of the copy'), p.name + t(' (copia)', ' (copy)')); if (n) { saveNow(); post({ type: 'project-duplicate', id: p.id, name: n }); } } }, t('Duplicar', 'Duplicate')),
+        el('button', { onclick: () => { const n = ask(t('Nuevo nombre', 'New name'), p.name); if (n !== null) post({ type: 'project-rename', id: p.id, name: n }); } }, t('Renombrar', 'Rename')),
+        el('button', { onclick: () => { const n = ask(t('Nombre de la copia', 'Name of the copy'), p.name + t(' (copia)', ' (copy)')); if (n !== null) { saveNow(); post({ type: 'project-duplicate', id: p.id, name: n }); } } }, t('Duplicar', 'Duplicate')),
         !current && el('button', { onclick: () => post({ type: 'project-active', id: p.id, active: !p.active }) }, p.active ? t('Desactivar', 'Deactivate') : t('Activar', 'Activate')))));
   }
 }
@@ -44,13 +44,7 @@ function setList(l) {
 on('project-opened', (m) => {
   let project = null;
   try { project = m.project ? JSON.parse(m.project) : null; } catch { project = null; }
-  // The window may hand the backup copy in `notice` when the main file could not be read.
-  let backup = null;
-  if (typeof m.notice === 'string') {
-    try { backup = JSON.parse(m.notice); } catch { notice(m.notice); }
-  }
-  if (!project && backup && typeof backup === 'object') project = backup;
-  if (m.recovered) notice(t('Recuperamos tu proyecto desde la copia de seguridad.', 'We recovered your project from the backup copy.'));
+  notice(m.notice);
   state.projectId = m.id ?? null;
   const entry = m.list?.projects?.find((p) => p.id === m.id);
   state.project = normalize(project, entry?.name ?? t('Mi presentación', 'My presentation'));
@@ -59,11 +53,11 @@ on('project-opened', (m) => {
   changed(!project || m.recovered);
   document.dispatchEvent(new Event('project-opened'));
 });
-for (const type of ['project-list', 'projects']) on(type, (m) => setList(m.list ?? m));
+on('project-list', (m) => setList(m.list));
 
 $('#project-new').onclick = () => {
   const name = ask(t('Nombre del proyecto nuevo', 'Name of the new project'));
-  if (name) post({ type: 'project-create', name });
+  if (name !== null) post({ type: 'project-create', name });
 };
 $('#project-import').onchange = async (e) => {
   const file = e.target.files[0];
@@ -72,7 +66,7 @@ $('#project-import').onchange = async (e) => {
   try {
     const project = normalize(JSON.parse(await file.text()));
     const name = ask(t('Nombre del proyecto importado', 'Name of the imported project'), project.name || file.name.replace(/\.json$/i, ''));
-    if (name) post({ type: 'project-create', name, project: JSON.stringify({ ...project, name }) });
+    if (name !== null) post({ type: 'project-create', name, project: JSON.stringify({ ...project, name }) });
   } catch { notice(t('Ese archivo no es un proyecto válido.', "That file isn't a valid project."), true); }
 };
 $('#project-export').onclick = () => {

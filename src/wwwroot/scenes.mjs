@@ -3,6 +3,7 @@ import { $, el, t, onLang, onChange, notice, state, scene, changed, blankScene, 
 
 const MaxScenes = 40;
 const MaxVideoBytes = 8_000_000;
+const MaxProjectBytes = 20_000_000; // ProjectStore refuses to save a larger project.
 
 export function selectScene(id) {
   if (!state.project.scenes.some((s) => s.id === id)) return false;
@@ -99,7 +100,10 @@ $('#media-add').onchange = async (e) => {
     const kind = file.type.startsWith('video/') ? 'video' : file.type.startsWith('image/') ? 'image' : null;
     if (!kind) continue;
     if (kind === 'video' && file.size > MaxVideoBytes) { notice(t(`«${file.name}» supera 8 MB; usa un video más corto.`, `“${file.name}” is over 8 MB; use a shorter video.`), true); continue; }
-    try { s.media.push({ id: uid(), name: file.name, kind, data: kind === 'image' ? await readImage(file) : await readData(file) }); }
+    try {
+      s.media.push({ id: uid(), name: file.name, kind, data: kind === 'image' ? await readImage(file) : await readData(file) });
+      if (new Blob([JSON.stringify(state.project)]).size > MaxProjectBytes) { s.media.pop(); notice(t(`«${file.name}» haría que el proyecto supere 20 MB.`, `“${file.name}” would take the project past 20 MB.`), true); }
+    }
     catch { notice(t(`No pudimos leer «${file.name}».`, `We couldn't read “${file.name}”.`), true); }
   }
   e.target.value = '';

@@ -1,6 +1,6 @@
 // The studio page's entry: tabs, language, plan, updates, privacy, and verify mode; it posts `ready`
 // once every panel listens.
-import { $, el, on, post, t, lang, setLang, onLang, notice, verify, waitFor, changed } from './core.mjs';
+import { $, el, on, post, t, lang, setLang, onLang, verify, waitFor, changed } from './core.mjs';
 import './projects.mjs';
 import './scenes.mjs';
 import { draw, size, setHidden } from './output.mjs';
@@ -28,7 +28,7 @@ function render() {
   if (update.ready) {
     box.append(t(`La versión ${update.version ?? ''} está lista para instalarse.`, `Version ${update.version ?? ''} is ready to install.`), ' ',
       el('button', { onclick: () => post({ type: 'update-install', when: 'now' }) }, t('Instalar ahora', 'Install now')),
-      el('button', { onclick: () => { post({ type: 'update-install', when: 'exit' }); notice(t('Se instalará al cerrar TelreRen.', 'It will install when you close TelreRen.')); } }, t('Al cerrar', 'On exit')));
+      el('button', { onclick: () => post({ type: 'update-install', when: 'exit' }) }, t('Al cerrar', 'On exit')));
   } else {
     box.append(t(`Hay una versión nueva: ${update.version} (tienes ${update.current}).`, `A new version is available: ${update.version} (you have ${update.current}).`),
       update.size ? ` ${(update.size / 1048576).toFixed(1)} MB.` : '', update.mandatory ? t(' Es obligatoria.', ' It is required.') : '', ' ',
