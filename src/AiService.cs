@@ -40,7 +40,7 @@ public sealed class AiService
         if (key.Length < 20 || key.Length > 300 || key.Any(c => c is <= ' ' or > '~'))
             throw new AiException("invalid-key", L.T(
                 "Eso no parece una clave de API de " + AiCatalog.Name(provider) + ": cópiala completa otra vez.",
-                "That does not look like a " + AiCatalog.Name(provider) + " API key: copy it whole again."));
+                "That does not look like an API key from " + AiCatalog.Name(provider) + ": copy it whole again."));
         return key;
     }
 
@@ -300,7 +300,7 @@ public sealed class AiService
         if (status == 401 || Has("API_KEY_INVALID"))
             return new("invalid-key", L.T(name + " rechazó la clave de API. Revísala o crea una nueva.",
                 name + " rejected the API key. Check it or create a new one."), false, status);
-        if (Has("insufficient_quota") || Has("credit balance") || Has("billing"))
+        if (Has("insufficient_quota") || Has("credit balance"))
             return new("quota", L.T("Tu cuenta de " + name + " no tiene saldo o llegó a su límite de gasto.",
                 "Your " + name + " account has no credit or reached its spending limit.") + more, false, status);
         return status switch

@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using TelreRen;
 using TelreRen.Stubs;
 
@@ -181,6 +183,33 @@ public sealed class AiNotesTests : IClassFixture<AiProvidersFixture>, IDisposabl
             var refused = await Assert.ThrowsAsync<AiException>(() => service.ListModels(provider, "bad-" + key));
             Assert.Equal("invalid-key", refused.Code);
         }
+    }
+
+    [Fact]
+    public async Task RateLimitPointingToBillingIsRetriedWhileAnEmptyBalanceIsNot()
+    {
+        // Free-tier rate limits link to the billing page; only the quota codes mean an empty balance.
+        var calls = 0;
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var app = builder.Build();
+        app.MapGet("/models", (HttpRequest request) => request.Headers.Authorization.ToString().Contains("quota")
+            ? Results.Json(new { error = new { message = "You exceeded your current quota.", type = "insufficient_quota" } }, statusCode: 429)
+            : ++calls == 1
+                ? Results.Json(new { error = new { message = "Rate limit reached. Upgrade at https://console.groq.com/settings/billing" } }, statusCode: 429)
+                : Results.Json(new { data = new[] { new { id = "whisper-large-v3-turbo" } } }));
+        await app.StartAsync();
+        var before = Environment.GetEnvironmentVariable("TELREREN_AI_TEST_BASE_GROQ");
+        Environment.SetEnvironmentVariable("TELREREN_AI_TEST_BASE_GROQ", app.Urls.First());
+        try
+        {
+            Assert.Equal(["whisper-large-v3-turbo"], await service.ListModels("groq", "gsk_0123456789abcdefghijklmnop"));
+            Assert.Equal(2, calls);
+            var empty = await Assert.ThrowsAsync<AiException>(() => service.ListModels("groq", "gsk_quota_0123456789abcdefghij"));
+            Assert.Equal("quota", empty.Code);
+            Assert.False(empty.Retryable);
+        }
+        finally { Environment.SetEnvironmentVariable("TELREREN_AI_TEST_BASE_GROQ", before); }
     }
 
     [Fact]
