@@ -282,7 +282,7 @@ public sealed partial class AiNotesSession
 		{
 			// The reservation is released even when the request fails or is cancelled; otherwise
 			// inFlight would block later chunks for good.
-			if (reserved > 0) lock (gate) { inFlight -= reserved; inFlightCount--; }
+			lock (gate) { inFlight -= reserved; inFlightCount--; }
 		}
 		lock (gate) usd += result.Usd;
 		// Failing to record usage must not lose text that was already transcribed.

@@ -100,7 +100,8 @@ public sealed class ProjectStore
         try
         {
             if (erased) throw new ProjectLockedException(L.T("El estado local fue borrado. Inicie una nueva configuración o cierre.", "Local state was erased. Start fresh configuration or close."));
-            // A backup found unreadable at load is copied aside before File.Replace overwrites it.
+            // A backup found unreadable at load is copied aside before File.Replace overwrites it;
+            // while that copy fails, saves leave the backup as it is.
             if (backupUnsafe && await Retry(DamagedBackup)) backupUnsafe = false;
             Validate(json);
             // A unique temp name lets CreateNew fail rather than reuse a stale file.
@@ -123,7 +124,7 @@ public sealed class ProjectStore
             }
             // File.Replace needs an existing target; the first save moves the temp file into
             // place.
-            await Retry(() => { if (File.Exists(FilePath)) File.Replace(temp, FilePath, FilePath + ".bak"); else File.Move(temp, FilePath); return Task.FromResult(true); });
+            await Retry(() => { if (File.Exists(FilePath)) File.Replace(temp, FilePath, backupUnsafe ? null : FilePath + ".bak"); else File.Move(temp, FilePath); return Task.FromResult(true); });
         }
         catch (IOException ex) when (Busy(ex)) { Preserve(); throw new ProjectLockedException(L.T("El proyecto está ocupado por otra operación. Inténtelo de nuevo.", "Project busy. Retry in a moment.")); }
         catch

@@ -847,7 +847,7 @@ public sealed partial class StudioWindow : Window
         {
             Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "verification"));
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "verification", "results.json"),
-                JsonSerializer.Serialize(new { verification = new { suite = "verification", results = new[] { new { name = "Browser engine stopped: " + e.ProcessFailedKind + " / " + e.Reason, passed = false } } }, failed = 0 }));
+                JsonSerializer.Serialize(new { verification = new { suite = "verification", results = new[] { new { name = "Browser engine stopped: " + e.ProcessFailedKind + " / " + e.Reason, passed = false } } }, failed = 1 }));
             closing = true; Close(); return;
         }
         MessageBox.Show(L.T("El motor visual se detuvo y cerramos la salida de video. Vuelve a abrir TelreRen; tu último proyecto guardado se conserva.", "The visual engine stopped and we closed the video output. Open TelreRen again; your last saved project is kept."), "TelreRen");
